@@ -25,7 +25,6 @@ namespace dbbk_for_Kalmia1.Tests
             File.WriteAllText(Path.Combine(workDir, "kalmia.xml"),
                 "<kalmia><entry><id>119</id><dbdir>" + dbDirName + "</dbdir></entry>" +
                 "<entry><id>120</id><dbdir>" + otherDirName + "</dbdir></entry></kalmia>");
-            File.WriteAllText(Path.Combine(workDir, "bk_date.txt"), "");
             return Path.Combine(dbDirName, "KalmiaDB.accdb");
         }
 
@@ -49,6 +48,7 @@ namespace dbbk_for_Kalmia1.Tests
         {
             string dbName = SetUp();
             File.WriteAllText(dbName, "v1");
+            //bk_date.txt がまだ無い初回
             Run();
             Assert.Equal("v1", Read("今日"));
             Assert.False(File.Exists(Path.Combine(workDir, "今日", "other.txt")));

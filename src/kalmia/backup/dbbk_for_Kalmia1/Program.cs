@@ -29,7 +29,7 @@ namespace dbbk_for_Kalmia1
                 dt = DateTime.Today;
                 dtstr = dt.ToString("yyyy/MM/dd");
 
-                FileStream fs = new FileStream(bkfilename, FileMode.Open);
+                FileStream fs = new FileStream(bkfilename, FileMode.OpenOrCreate);
                 StreamReader sr = new StreamReader(fs, System.Text.Encoding.GetEncoding(932)); 
                 mystr = sr.ReadLine();
                 sr.Close();
