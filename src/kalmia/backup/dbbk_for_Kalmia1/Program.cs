@@ -18,9 +18,9 @@ namespace dbbk_for_Kalmia1
 
         static void Main(string[] args)
         {
-            string mystr;
+            string bkDateStr;
             XElement kalmiaEles;
-            IOrderedEnumerable<XElement> p;
+            IOrderedEnumerable<XElement> targetEles;
             DateTime dt;
             int i=0;
             string dtstr;
@@ -31,19 +31,19 @@ namespace dbbk_for_Kalmia1
 
                 FileStream fs = new FileStream(bkfilename, FileMode.OpenOrCreate);
                 StreamReader sr = new StreamReader(fs, System.Text.Encoding.GetEncoding(932)); 
-                mystr = sr.ReadLine();
+                bkDateStr = sr.ReadLine();
                 sr.Close();
                 fs.Close();
 
-	            if (mystr != dtstr){
+	            if (bkDateStr != dtstr){
                     kalmiaEles = XElement.Load("kalmia.xml");
-                    p = kalmiaEles.Elements()
-                            .Where(person => int.Parse(person.Element("id")
-                            .Value) == 119).OrderByDescending(person => person.Element("id").Value);
+                    targetEles = kalmiaEles.Elements()
+                            .Where(ele => int.Parse(ele.Element("id")
+                            .Value) == 119).OrderByDescending(ele => ele.Element("id").Value);
 
-                    foreach (var person in p)
+                    foreach (var ele in targetEles)
                     {
-                        dbDirName = person.Element("dbdir").Value;
+                        dbDirName = ele.Element("dbdir").Value;
                         i++;
                     }
                     if (!System.IO.Directory.Exists(destDirName1))
